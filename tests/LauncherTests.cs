@@ -49,7 +49,7 @@ public sealed class LauncherTests : IDisposable {
     }
 
     [Fact]
-    public void SecondStartOfAWorkspaceOnlyRaisesItsWindow() {
+    public async Task SecondStartOfAWorkspaceOnlyRaisesItsWindow() {
         string name = Launcher.WorkspaceInstanceName(data, null);
         Assert.Equal(name, Launcher.WorkspaceInstanceName(data.ToLowerInvariant() + Path.DirectorySeparatorChar, 5190));
         Assert.NotEqual(name, Launcher.WorkspaceInstanceName(data, 5191));
@@ -59,7 +59,9 @@ public sealed class LauncherTests : IDisposable {
             var busy = new ManualResetEventSlim();
             first.Window.BeginInvoke(new Action(busy.Wait));
             try {
-                Assert.True(Task.Run(() => RunVerified()).Wait(5000));
+                Task second = Task.Run(() => RunVerified());
+                Assert.Same(second, await Task.WhenAny(second, Task.Delay(5000)));
+                await second;
                 Assert.Single(Application.OpenForms.OfType<ErpWindow>());
                 Assert.True(focus.WaitOne(0));
                 focus.Set();
