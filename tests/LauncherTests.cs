@@ -112,7 +112,7 @@ public sealed class LauncherTests : IDisposable {
     public void StartupLogIsEmptiedAbove16384Bytes() {
         File.WriteAllText(Path.Combine(data, "startup.log"), new string('x', 16385));
         using (var session = new Session(this)) {
-            Assert.DoesNotContain("x", session.Log.Replace("startup port=", ""));
+            Assert.DoesNotContain("x", session.Log);
         }
     }
 
