@@ -32,11 +32,11 @@ internal sealed class ErpWindow : Form
     private bool ready;
     private bool closing;
 
-    internal ErpWindow(string root, string data, int? port, System.Threading.EventWaitHandle activate)
+    internal ErpWindow(string root, string data, int? requestedPort, System.Threading.EventWaitHandle activate)
     {
         this.root = root;
         this.data = data;
-        requestedPort = port;
+        this.requestedPort = requestedPort;
         this.activate = activate;
         Text = "BRARANIX ERP";
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
