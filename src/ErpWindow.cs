@@ -168,14 +168,14 @@ internal sealed class ErpWindow : Form
         // default port, so 5190 is reused to keep the same origin.
         if (!previousPort.HasValue && Directory.Exists(Path.Combine(data, "WebView2")))
         {
-            previousPort = 5190;
+            previousPort = Launcher.DefaultPort;
         }
         // A fixed port gets exactly one attempt. Otherwise attempts 0 to 7 try 5190 to 5197, and
         // attempt 8 asks Windows for any free port by passing 0.
         int attempts = previousPort.HasValue ? 1 : 9;
         for (int attempt = 0; attempt < attempts; ++attempt)
         {
-            int requested = previousPort ?? (attempt == 8 ? 0 : 5190 + attempt);
+            int requested = previousPort ?? (attempt == 8 ? 0 : Launcher.DefaultPort + attempt);
             port = requested;
             try
             {
