@@ -294,7 +294,7 @@ internal sealed class ErpWindow : Form
             info.EnvironmentVariables.Remove(blocked);
         }
 
-        var ready = "BRARANIX ERP: " + origin.GetLeftPart(UriPartial.Authority);
+        var readyLine = "BRARANIX ERP: " + origin.GetLeftPart(UriPartial.Authority);
         var listening = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var exited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         Process process = new Process();
@@ -302,7 +302,7 @@ internal sealed class ErpWindow : Form
         process.EnableRaisingEvents = true;
         process.OutputDataReceived += (object sender, DataReceivedEventArgs output) =>
         {
-            if (string.Equals(output.Data, ready, StringComparison.Ordinal))
+            if (string.Equals(output.Data, readyLine, StringComparison.Ordinal))
             {
                 listening.TrySetResult(true);
             }
