@@ -256,10 +256,9 @@ internal sealed class ErpWindow : Form
     private async Task<bool> StartWorkerAsync()
     {
         ErpRuntime.VerifyFiles(root);
-        string node = Path.Combine(root, "node.exe");
         workerIssue = null;
         var info = new ProcessStartInfo();
-        info.FileName = node;
+        info.FileName = Path.Combine(root, "node.exe");
         // The script reads all of stdin as one JSON payload and runs it. Any failure prints a
         // fixed marker to stderr and sets exit code 1.
         info.Arguments =
