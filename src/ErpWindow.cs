@@ -261,17 +261,7 @@ internal sealed class ErpWindow : Form
         info.FileName = Path.Combine(root, "node.exe");
         // The script reads all of stdin as one JSON payload and runs it. Any failure prints a
         // fixed marker to stderr and sets exit code 1.
-        info.Arguments =
-            "--no-lazy --no-flush-bytecode --eval " +
-            "\"const b=[];process.stdin.on('data',x=>b.push(x));process.stdin.on('end',()=>{try{" +
-            "const p=JSON.parse(Buffer.concat(b).toString('utf8'));" +
-            "const v=require('node:vm');" +
-            "const s=new v.Script(' '.repeat(p.bootstrap.length),{cachedData:Buffer.from(p.bootstrap.bytes,'base64'),filename:'braranix-erp/bootstrap'});" +
-            "if(s.cachedDataRejected)throw Error('Runtime bytecode mismatch');" +
-            "const m={exports:{}};" +
-            "s.runInThisContext()(m.exports,require,m,'braranix-erp/bootstrap',process.cwd());" +
-            "m.exports(p,require);" +
-            "}catch(e){console.error('BRARANIX_ERP_RUNTIME_INVALID');process.exitCode=1;}});\"";
+        info.Arguments = ErpRuntime.NodeArguments;
         info.WorkingDirectory = root;
         info.UseShellExecute = false;
         info.CreateNoWindow = true;
