@@ -70,7 +70,7 @@ internal sealed class ErpWindow : Form
     private async Task StartAsync()
     {
         // Shown and the Retry button both call this, so a second call while one is still running
-        // or after closing starts begins is dropped instead of starting a second server.
+        // or after closing has begun is dropped instead of starting a second server.
         if (starting || closing)
         {
             return;
